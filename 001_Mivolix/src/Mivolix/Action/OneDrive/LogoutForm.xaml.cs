@@ -1,0 +1,54 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+
+namespace Mivolix.Action.OneDrive
+{
+    /// <summary>
+    /// LogoutForm.xaml 的交互逻辑
+    /// </summary>
+    public partial class LogoutForm : Window
+    {
+        private readonly string _redirectUri = GraphConfig.RedirectUri;
+
+        public LogoutForm()
+        {
+            InitializeComponent();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            Login_IE();
+        }
+
+        /// <summary>
+        ///     建立認證URL
+        /// </summary>
+        public string BuildAuthUrl()
+        {
+            // Sends the browser to the sign-out endpoint and back to the same redirect address
+            // used at sign-in.
+            return Uri.EscapeUriString("https://login.microsoftonline.com/common/oauth2/logout?post_logout_redirect_uri=" + _redirectUri);
+        }
+
+        private void Login_IE()
+        {
+            WebBrowserControl.Navigate(BuildAuthUrl());
+        }
+
+        /// <summary>
+        /// Navigations are not inspected; the window closes only through Skip or the user.
+        /// </summary>
+        private void WebBrowserControlNavigated(object sender, NavigationEventArgs e)
+        {
+
+        }
+
+        private void SkipClick(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;       //結束視窗
+            Close();
+        }
+    }
+}
