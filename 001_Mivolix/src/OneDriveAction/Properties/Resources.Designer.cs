@@ -86,6 +86,15 @@ namespace OneDriveAction.Properties {
         }
         
         /// <summary>
+        ///   「Signing in to OneDrive failed.」 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        public static string String_LoginFailed {
+            get {
+                return ResourceManager.GetString("String_LoginFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   「Onedrive パスワード入力」 に類似しているローカライズされた文字列を検索します。
         /// </summary>
         public static string String_Title {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Navigation;
 using OneDriveAction.Properties;
+using Resource = OneDriveAction.Properties.Resources;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
 using Mivolix.DocumentCapture.Action;
@@ -59,7 +60,7 @@ namespace Mivolix.Action.OneDrive
         {
             // The redirect URI must match the one sent again in the token request, or the token
             // endpoint refuses the code.
-            return Uri.EscapeUriString("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + apiKey + "&response_type=code&redirect_uri=" + _redirectUri + "");
+            return Uri.EscapeUriString(GraphConfig.LoginUrl + "/v2.0/authorize?client_id=" + apiKey + "&response_type=code&redirect_uri=" + _redirectUri + "");
         }
 
         private void Login_IE(string apiKey)
@@ -68,7 +69,7 @@ namespace Mivolix.Action.OneDrive
         }
 
         /// <summary>
-        /// Fires after every page load; only a redirect carrying "code" or "error_" in its query
+        /// Fires after every page load; only a redirect carrying "code" or "error" in its query
         /// ends the dialog, so other sign-in pages are passed through.
         /// </summary>
         private async void WebBrowserControlNavigated(object sender, NavigationEventArgs e)
@@ -90,7 +91,7 @@ namespace Mivolix.Action.OneDrive
                             };
 
                     // Swaps the one-time code for tokens; the same code cannot be redeemed twice.
-                    using (var response = await new HttpClient().PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", new FormUrlEncodedContent(dict)))
+                    using (var response = await new HttpClient().PostAsync(GraphConfig.LoginUrl + "/v2.0/token", new FormUrlEncodedContent(dict)))
                     {
                         // The body is read before the status check, but a failed status still
                         // throws and closes the window through the outer catch.
@@ -113,17 +114,16 @@ namespace Mivolix.Action.OneDrive
                         }
                         catch (Exception)
                         {
-                            // After this failure path the code goes on to set a successful result,
-                            // so Result can be true even though DialogResult is false.
                             MessageBox.Show(Resource.String_LoginFailed, "Dowload from OneDrive", MessageBoxButton.OK);
                             DialogResult = false;
                             Close();
+                            return;
                         }
                         SetLoginResult(true);
                         Close();
                     }
                 }
-                else if (persedDic.ContainsKey("error_"))     //登入失敗或是取消
+                else if (persedDic.ContainsKey("error"))     //登入失敗或是取消
                 {
                     DialogResult = false;
                     Close();

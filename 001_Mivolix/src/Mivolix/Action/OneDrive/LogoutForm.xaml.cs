@@ -29,7 +29,7 @@ namespace Mivolix.Action.OneDrive
         {
             // Sends the browser to the sign-out endpoint and back to the same redirect address
             // used at sign-in.
-            return Uri.EscapeUriString("https://login.microsoftonline.com/common/oauth2/logout?post_logout_redirect_uri=" + _redirectUri);
+            return Uri.EscapeUriString(GraphConfig.LoginUrl + "/logout?post_logout_redirect_uri=" + _redirectUri);
         }
 
         private void Login_IE()

@@ -10,11 +10,11 @@ namespace Mivolix.DocumentCapture.Action
     using System.Xml;
     using System.Xml.Schema;
     using System.Xml.Serialization;
-    using ActionIF;
     using Microsoft.Graph;
     using Newtonsoft.Json.Linq;
     using Mivolix.Action;
     using OneDriveAction.Properties;
+    using Resource = OneDriveAction.Properties.Resources;
     using System;
 
     /// <summary>
@@ -251,8 +251,16 @@ namespace Mivolix.DocumentCapture.Action
                 bool login = false;
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var window = new OneDriveLoginWindow(this);
+                    var window = new Mivolix.Action.OneDrive.LoginForm(GraphConfig.ClientId);
                     window.ShowDialog();
+
+                    if (window.Result)
+                    {
+                        this.AccessToken = window.AccessToken;
+                        this.TokenType = window.TokenType;
+                        this.RefreshToken = window.RefreshToken;
+                        this.Code = window.Code;
+                    }
 
                     if (!string.IsNullOrEmpty(this.AccessToken))
                     {
@@ -343,7 +351,7 @@ namespace Mivolix.DocumentCapture.Action
                 {
                     try
                     {
-                        const string url = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
+                        string url = GraphConfig.LoginUrl + "/v2.0/token";
 
                         string redirectUri = "https://login.microsoftonline.com/common/oauth2/nativeclient";
                         var content = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -567,7 +575,7 @@ namespace Mivolix.DocumentCapture.Action
         public static GraphServiceClient createClient(String TokenType, String AccessToken)
         {
             return new GraphServiceClient(
-    "https://graph.microsoft.com/v1.0",
+    GraphConfig.GraphUrl,
     new DelegateAuthenticationProvider(async (httpRequestMessage) =>
     {
         httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(TokenType, AccessToken);
@@ -680,12 +688,12 @@ namespace Mivolix.DocumentCapture.Action
 
             Version version = new Version("1.0.0.0");
 
-            Dictionary<string, ActionIF.ReadDelegate> action = new Dictionary<string, ActionIF.ReadDelegate>();
+            Dictionary<string, XmlElementFoundEventHandler> action = new Dictionary<string, XmlElementFoundEventHandler>();
             action.Add("Version",
                                     () => {
                                         readXmlInfo.reader.ReadStartElement();
                                         version = new Version(readXmlInfo.reader.ReadString());
-                                        CommonIF.ReadXmlImpl.CheckReadEndElement(readXmlInfo.reader);
+                                        readXmlInfo.reader.ReadEndElement();
                                     }
                                 );
 
@@ -711,7 +719,7 @@ namespace Mivolix.DocumentCapture.Action
                                             {
                                                 try
                                                 {
-                                                    readXmlInfo.parent.AccessToken = CommonIF.CryptImpl.Decrypt(readXmlInfo.parent.AccessToken, "pw");
+                                                    readXmlInfo.parent.AccessToken = KeyUtility.DecryptString(readXmlInfo.parent.AccessToken, "pw");
                                                 }
                                                 catch(System.Security.Cryptography.CryptographicException)
                                                 {
@@ -727,7 +735,7 @@ namespace Mivolix.DocumentCapture.Action
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.TokenType = CommonIF.CryptImpl.Decrypt(readXmlInfo.parent.TokenType, "pw");
+                                                readXmlInfo.parent.TokenType = KeyUtility.DecryptString(readXmlInfo.parent.TokenType, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -743,7 +751,7 @@ namespace Mivolix.DocumentCapture.Action
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.RefreshToken = CommonIF.CryptImpl.Decrypt(readXmlInfo.parent.RefreshToken, "pw");
+                                                readXmlInfo.parent.RefreshToken = KeyUtility.DecryptString(readXmlInfo.parent.RefreshToken, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -759,7 +767,7 @@ namespace Mivolix.DocumentCapture.Action
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.Code = CommonIF.CryptImpl.Decrypt(readXmlInfo.parent.Code, "pw");
+                                                readXmlInfo.parent.Code = KeyUtility.DecryptString(readXmlInfo.parent.Code, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -769,7 +777,7 @@ namespace Mivolix.DocumentCapture.Action
                                     }
                                 );
 
-            CommonIF.ReadXmlImpl.act(readXmlInfo.reader, action, "OneDriveAction");
+            SerializationUtility.ParseTree(readXmlInfo.reader, action, "OneDriveAction");
 
             if (!string.IsNullOrEmpty(this.AccessToken) && !string.IsNullOrEmpty(this.TokenType))
             {
@@ -792,10 +800,10 @@ namespace Mivolix.DocumentCapture.Action
             writer.WriteElementString("Name", this.Name);
             writer.WriteElementString("TargetFolder", this.TargetFolder);
             writer.WriteElementString("Id", this.Id.ToString("B"));
-            CommonIF.WriteXmlImpl.WriteEncrypt(writer, "AccessToken", this.AccessToken, "pw");
-            CommonIF.WriteXmlImpl.WriteEncrypt(writer, "TokenType", this.TokenType, "pw");
-            CommonIF.WriteXmlImpl.WriteEncrypt(writer, "RefreshToken", this.RefreshToken, "pw");
-            CommonIF.WriteXmlImpl.WriteEncrypt(writer, "Code", this.Code, "pw");
+            KeyUtility.WriteEncodeTextToXml(writer, "AccessToken", this.AccessToken, "pw");
+            KeyUtility.WriteEncodeTextToXml(writer, "TokenType", this.TokenType, "pw");
+            KeyUtility.WriteEncodeTextToXml(writer, "RefreshToken", this.RefreshToken, "pw");
+            KeyUtility.WriteEncodeTextToXml(writer, "Code", this.Code, "pw");
         }
 
         /// <summary>
@@ -828,7 +836,7 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         public Guid TypeId
         {
-            get { return new Guid("{1FEA378C-F8AA-4BE1-A721-14A096CC06A0}"); }
+            get { return ActionFactory.OneDriveActionGuid; }
         }
 
         /// <summary>
