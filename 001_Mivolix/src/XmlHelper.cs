@@ -56,15 +56,14 @@ public static MemoryStream ReadBase64Stream(XmlReader reader, int InSize)
 	//実際のデータ読み込み
 	reader.ReadElementContentAsBase64(_retData, 0, InSize);
 
-	//結果格納用
-	using (MemoryStream retData = new MemoryStream(_retData)) {
-		//parameter残り掃除
-		while (true) {
-			if (0 == reader.ReadElementContentAsBase64(_data, 0, _data.Length)) {
-				break;
-			}
+	//結果格納用 (not disposed here: the caller reads it)
+	MemoryStream retData = new MemoryStream(_retData);
+	//parameter残り掃除
+	while (true) {
+		if (0 == reader.ReadElementContentAsBase64(_data, 0, _data.Length)) {
+			break;
 		}
-		return retData;
 	}
+	return retData;
 }
 }

@@ -245,15 +245,36 @@ namespace Microsoft.Graph
         {
         }
 
-        public async Task<IList<DriveItem>> GetAsync()
+        /// <summary>One page of the children; the service's next-page link becomes NextPageRequest.</summary>
+        public async Task<DriveItemChildrenCollectionPage> GetAsync()
         {
-            return (await this.SendAsync<ChildrenPage>(HttpMethod.Get, null)).Value;
+            var answer = await this.SendAsync<ChildrenPage>(HttpMethod.Get, null);
+            var page = new DriveItemChildrenCollectionPage(answer.Value);
+            if (answer.NextLink != null)
+            {
+                page.NextPageRequest = new DriveItemChildrenCollectionRequest(answer.NextLink, this.AuthenticationProvider);
+            }
+
+            return page;
         }
 
         private class ChildrenPage
         {
             public List<DriveItem> Value { get; set; }
+
+            [JsonProperty("@odata.nextLink")]
+            public string NextLink { get; set; }
         }
+    }
+
+    public class DriveItemChildrenCollectionPage : List<DriveItem>
+    {
+        public DriveItemChildrenCollectionPage(IEnumerable<DriveItem> items) : base(items)
+        {
+        }
+
+        /// <summary>The request for the next page, or null on the last page.</summary>
+        public DriveItemChildrenCollectionRequest NextPageRequest { get; set; }
     }
 
     public class DriveItemContentRequestBuilder : BaseRequestBuilder

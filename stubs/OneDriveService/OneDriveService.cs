@@ -1,11 +1,12 @@
 // Stand-in for the OneDrive (Microsoft Graph v1.0) and Microsoft sign-in services, which cannot
 // be reached from this machine: an HttpListener on 127.0.0.1 that keeps the drive in a folder it
-// is given. The drive part is served for real (folders, files, upload sessions in slices, item ids
-// that map back to paths); the sign-in part plainly: it issues fresh tokens and refuses any access
-// or refresh token that it did not issue.
+// is given. The drive part is served for real (folders, files, children in pages, upload sessions
+// in slices, item ids that map back to paths); the sign-in part plainly: it issues fresh tokens
+// and refuses any access or refresh token that it did not issue.
 // Start: mono OneDriveService.exe FOLDER PORT, then set the two variables that it prints.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -19,6 +20,9 @@ namespace OneDriveService
 {
     public class OneDriveService : IDisposable
     {
+        /// <summary> Children listed in one answer, as many as the real service gives by default </summary>
+        private const int PageSize = 200;
+
         private readonly string folder;
 
         private readonly HttpListener listener = new HttpListener();
@@ -250,9 +254,14 @@ namespace OneDriveService
             }
             else if (action == "GET /children" && Directory.Exists(full))
             {
-                var children = Directory.GetFileSystemEntries(full).OrderBy(e => e, StringComparer.Ordinal)
+                // Pages of PageSize items; a further page is asked for through the answer's next link.
+                int skip;
+                int.TryParse(request.QueryString["$skiptoken"], out skip);
+                var entries = Directory.GetFileSystemEntries(full).OrderBy(e => e, StringComparer.Ordinal).ToArray();
+                var children = entries.Skip(skip).Take(PageSize)
                     .Select(e => this.Item(string.Join("/", new[] { relative, Path.GetFileName(e) }.Where(s => s.Length > 0))));
-                Send(response, 200, new { value = children });
+                string nextLink = skip + PageSize < entries.Length ? this.BaseUrl + request.RawUrl.Split('?')[0] + "?$skiptoken=" + (skip + PageSize) : null;
+                Send(response, 200, new Dictionary<string, object> { ["value"] = children, ["@odata.nextLink"] = nextLink });
             }
             else
             {

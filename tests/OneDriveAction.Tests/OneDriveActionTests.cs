@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Xml;
 using Mivolix.Action;
 using Mivolix.DocumentCapture.Action;
 using Newtonsoft.Json;
@@ -121,6 +122,24 @@ namespace OneDriveAction.Tests
         }
 
         [Fact]
+        public void Base64ElementIsReadIntoAStreamTheCallerCanRead()
+        {
+            using (var reader = XmlReader.Create(new StringReader("<Data>AQIDBA==</Data>")))
+            {
+                reader.MoveToContent();
+                var stream = SerializationUtility.ReadElementContentsAsBaseEncodedBinary(reader, 4);
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, new BinaryReader(stream).ReadBytes(4));
+            }
+
+            using (var reader = XmlReader.Create(new StringReader("<Data>AQIDBA==</Data>")))
+            {
+                reader.MoveToContent();
+                var stream = XmlHelper.ReadBase64Stream(reader, 4);
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, new BinaryReader(stream).ReadBytes(4));
+            }
+        }
+
+        [Fact]
         public async Task FolderListHoldsTheDrivesFoldersAndNoFiles()
         {
             Directory.CreateDirectory(Path.Combine(this.Drive, "Invoices"));
@@ -133,6 +152,20 @@ namespace OneDriveAction.Tests
 
             Assert.Equal(new[] { "Invoices", "Scans" }, folders.Select(f => f.Name).OrderBy(n => n));
             Assert.All(folders, f => Assert.False(string.IsNullOrEmpty(f.Id)));
+        }
+
+        [Fact]
+        public async Task FolderListReadsEveryPageOfALargeDrive()
+        {
+            for (int i = 0; i < 201; i++)
+            {
+                Directory.CreateDirectory(Path.Combine(this.Drive, "Folder" + i.ToString("000")));
+            }
+
+            var tokens = await this.SignInAsync();
+            var action = this.Restore(new SignedInAction(tokens["access_token"], tokens["token_type"], tokens["refresh_token"]));
+
+            Assert.Equal(201, (await action.GetFolderListAsync()).Count());
         }
 
         [Fact]

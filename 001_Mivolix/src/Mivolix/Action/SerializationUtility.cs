@@ -74,15 +74,14 @@ namespace Mivolix.Action
             byte[] buffer = new byte[byteCount];
             reader.ReadElementContentAsBase64(buffer, 0, byteCount);
 
-            using (var ms = new MemoryStream(buffer))
+            // Not disposed here: the caller reads the stream
+            var ms = new MemoryStream(buffer);
+            do
             {
-                do
-                {
-                }
-                while (reader.ReadElementContentAsBase64(data, 0, data.Length) != 0);
-
-                return ms;
             }
+            while (reader.ReadElementContentAsBase64(data, 0, data.Length) != 0);
+
+            return ms;
         }
 
         private static byte[] data = new byte[8];

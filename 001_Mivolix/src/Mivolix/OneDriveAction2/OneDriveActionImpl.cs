@@ -77,12 +77,16 @@ namespace Mivolix.OneDriveAction2
                 if (mClient != null)
                 {
                     IItemChildrenCollectionPage rootContents = await mClient.Drive.Root.Children.Request().GetAsync();
-                    foreach (Microsoft.OneDrive.Sdk.Item item in rootContents)
+                    while (rootContents != null)
                     {
-                        // Only folders with a non-empty name and id are listed; files in the root
-                        // are skipped.
-                        if (item.Folder != null && !String.IsNullOrEmpty(item.Name) && !String.IsNullOrEmpty(item.Id))
-                            items.Add(new OneDriveDirectoryInfo() { Name = item.Name, Id = item.Id });
+                        foreach (Microsoft.OneDrive.Sdk.Item item in rootContents)
+                        {
+                            // Only folders with a non-empty name and id are listed; files in the root
+                            // are skipped.
+                            if (item.Folder != null && !String.IsNullOrEmpty(item.Name) && !String.IsNullOrEmpty(item.Id))
+                                items.Add(new OneDriveDirectoryInfo() { Name = item.Name, Id = item.Id });
+                        }
+                        rootContents = rootContents.NextPageRequest == null ? null : await rootContents.NextPageRequest.GetAsync();
                     }
                     return items;
                 }
@@ -193,14 +197,21 @@ namespace Mivolix.OneDriveAction2
         private async Task<string> SearchRename(IItemRequestBuilder parentItemBuilder, string filename)
         {
             IItemChildrenCollectionPage page = await parentItemBuilder.Children.Request().GetAsync();
-            List<string> filenames = new List<string>();
-            foreach (Microsoft.OneDrive.Sdk.Item item in page)
+            // OneDrive's names ignore case
+            HashSet<string> filenames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            while (page != null)
             {
-                if (item.File != null)
-                    filenames.Add(item.Name);
+                foreach (Microsoft.OneDrive.Sdk.Item item in page)
+                {
+                    if (item.File != null)
+                        filenames.Add(item.Name);
+                }
+                page = page.NextPageRequest == null ? null : await page.NextPageRequest.GetAsync();
             }
 
             string newfilename = filename;
+            // A name without an extension gets the number at its end
+            int dot = filename.LastIndexOf('.') < 0 ? filename.Length : filename.LastIndexOf('.');
             // The first free candidate wins: i=1 is tried, then 2, and so on, each built from the
             // original name rather than the previous candidate.
             for (int i = 1; ; i++)
@@ -208,12 +219,10 @@ namespace Mivolix.OneDriveAction2
                 if (!filenames.Contains(newfilename))
                     break;
 
-                // LastIndexOf returns -1 for a name without a dot, and Insert then throws
-                // ArgumentOutOfRangeException.
-                newfilename = filename.Insert(filename.LastIndexOf('.'), StringResolver.ResolveString(1734754680) + i.ToString() + StringResolver.ResolveString(1734754703));
+                newfilename = filename.Insert(dot, StringResolver.ResolveString(1734754680) + i.ToString() + StringResolver.ResolveString(1734754703));
                 if (i == int.MaxValue)
                 {
-                    newfilename = filename.Insert(filename.LastIndexOf('.'), DateTime.Now.ToString(StringResolver.ResolveString(1734754711)));
+                    newfilename = filename.Insert(dot, DateTime.Now.ToString(StringResolver.ResolveString(1734754711)));
                     break;
                 }
             }
@@ -282,7 +291,7 @@ namespace Mivolix.OneDriveAction2
                 var filename = await SearchRename(dirItemBuilder, Path.GetFileName(fileInfo.FileName));
                 // The local file must exist and be readable; FileNotFoundException and access
                 // errors reach DoAction's handlers.
-                using (FileStream cs = new FileStream(fileInfo.FileName, FileMode.Open))
+                using (FileStream cs = new FileStream(fileInfo.FileName, FileMode.Open, FileAccess.Read))
                 {
                     // Awaited exceptions are not wrapped, so this AggregateException handler only
                     // covers wrapped failures.
@@ -452,9 +461,9 @@ namespace Mivolix.OneDriveAction2
             mElementList.Add(StringResolver.ResolveString(1734754311), (VoidCallback)(() => { Name = reader.ReadElementContentAsString(); }));
             mElementList.Add(StringResolver.ResolveString(1734754316), (VoidCallback)(() => { Id = new Guid(reader.ReadElementContentAsString()); }));
             mElementList.Add(StringResolver.ResolveString(1734754323), (VoidCallback)(() => { TargetFolder = reader.ReadElementContentAsString(); }));
-            // The token is assigned as read here, while WriteXml stores it through StringCipher.
-            mElementList.Add(StringResolver.ResolveString(1734754336), (VoidCallback)(() => { AccessToken = reader.ReadElementContentAsString(); }));
-            mElementList.Add(StringResolver.ResolveString(1734754366), (VoidCallback)(() => { TokenType = reader.ReadElementContentAsString(); }));
+            // WriteXml stores the token through StringCipher, so a non-empty one is decrypted as it is read.
+            mElementList.Add(StringResolver.ResolveString(1734754336), (VoidCallback)(() => { AccessToken = reader.ReadElementContentAsString(); if (AccessToken.Length > 0) AccessToken = StringCipher.Decrypt(AccessToken, StringResolver.ResolveString(1734754648)); }));
+            mElementList.Add(StringResolver.ResolveString(1734754366), (VoidCallback)(() => { TokenType = reader.ReadElementContentAsString(); if (TokenType.Length > 0) TokenType = StringCipher.Decrypt(TokenType, StringResolver.ResolveString(1734754648)); }));
             XmlHelper.ReadWithHandlers(reader, mElementList, StringResolver.ResolveString(1734754382));
 
             // A client is rebuilt only when both parts of the token are present, so IsLoggedIn

@@ -197,14 +197,19 @@ namespace Mivolix.DocumentCapture.Action
 
                 var children = await this.graphClient.Me.Drive.Root.Children.Request().GetAsync();
 
-                foreach(var item in children)
+                while (children != null)
                 {
-                    if (item.Folder != null
-                        && !string.IsNullOrEmpty(item.Name)
-                        && !string.IsNullOrEmpty(item.Id))
+                    foreach(var item in children)
                     {
-                        dirs.Add(new OneDriveDirectoryInfo { Name = item.Name, Id = item.Id });
+                        if (item.Folder != null
+                            && !string.IsNullOrEmpty(item.Name)
+                            && !string.IsNullOrEmpty(item.Id))
+                        {
+                            dirs.Add(new OneDriveDirectoryInfo { Name = item.Name, Id = item.Id });
+                        }
                     }
+
+                    children = children.NextPageRequest == null ? null : await children.NextPageRequest.GetAsync();
                 }
 
                 return dirs;
@@ -303,27 +308,36 @@ namespace Mivolix.DocumentCapture.Action
             {
                 var children = await targetItem.Children.Request().GetAsync();
 
-                List<string> items = new List<string>();
+                // OneDrive's names ignore case
+                HashSet<string> items = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                foreach(var item in children)
+                while (children != null)
                 {
-                    if(item.File != null)
+                    foreach(var item in children)
                     {
-                        items.Add(item.Name);
+                        if(item.File != null)
+                        {
+                            items.Add(item.Name);
+                        }
                     }
+
+                    children = children.NextPageRequest == null ? null : await children.NextPageRequest.GetAsync();
                 }
 
                 string fileName = filePath;
 
                 int i = 1;
 
+                // A name without an extension gets the number at its end
+                int dot = filePath.LastIndexOf('.') < 0 ? filePath.Length : filePath.LastIndexOf('.');
+
                 while(items.Contains(fileName))
                 {
-                    fileName = filePath.Insert(filePath.LastIndexOf('.'), "(" + i.ToString()+ ")");
+                    fileName = filePath.Insert(dot, "(" + i.ToString()+ ")");
 
                     if(i == int.MaxValue)
                     {
-                        fileName = filePath.Insert(filePath.LastIndexOf('.'), DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff"));
+                        fileName = filePath.Insert(dot, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff"));
                         break;
                     }
 
@@ -412,8 +426,11 @@ namespace Mivolix.DocumentCapture.Action
 
             this.UploadedFileCount++;
 
-            // Update the graph client
-            await this.RefreshClientAsync();
+            // Update the graph client; a refused refresh signs out
+            if (!await this.RefreshClientAsync())
+            {
+                throw new UnauthorizedAccessException();
+            }
 
             var item = this.graphClient.Me.Drive.Root;
 
@@ -478,7 +495,7 @@ namespace Mivolix.DocumentCapture.Action
                 string fileName = await this.GetFileName(targetItem, Path.GetFileName(fileInfo.FileName));
                 int status = 0;
 
-                using (FileStream fileStream = new FileStream(fileInfo.FileName, FileMode.Open))
+                using (FileStream fileStream = new FileStream(fileInfo.FileName, FileMode.Open, FileAccess.Read))
                 {
                     if(4000000 > fileStream.Length) 
                     {
@@ -605,7 +622,7 @@ namespace Mivolix.DocumentCapture.Action
             if (this.graphClient == null)
             {
                 Console.WriteLine("処理DoActionStart : " + Thread.CurrentThread.ManagedThreadId);
-                Login();
+                Login().Wait();
             }
 
             try
@@ -628,6 +645,10 @@ namespace Mivolix.DocumentCapture.Action
                             throw new OperationCanceledException();
                         }
                     }   
+                    else if (!ret)
+                    {
+                        throw new IOException();
+                    }
                 }
             }
             catch (OperationCanceledException ocex)
