@@ -24,7 +24,7 @@ namespace Mivolix.Action
         /// <returns>true if a supported Action; otherwise, false.</returns>
         public virtual bool IsSupportedType(Guid typeId)
         {
-            return (typeId == OneDriveActionGuid);
+            return typeId == OneDriveActionGuid;
         }
 
         /// <summary>
@@ -42,10 +42,10 @@ namespace Mivolix.Action
 
             // The settings file must hold XML produced for OneDriveActionImpl; a missing file or
             // mismatched root element throws here.
-            var serializer = new XmlSerializer((typeof(OneDriveActionImpl)));
-            using (var stream = new StreamReader(fileName))
+            var serializer = new XmlSerializer(typeof(OneDriveActionImpl));
+            using (var reader = new StreamReader(fileName))
             {
-                return ((OneDriveActionImpl)serializer.Deserialize(stream));
+                return (OneDriveActionImpl)serializer.Deserialize(reader);
             }
         }
 

@@ -367,12 +367,11 @@ namespace Mivolix.DocumentCapture.Action
                     {
                         string url = GraphConfig.LoginUrl + "/v2.0/token";
 
-                        string redirectUri = "https://login.microsoftonline.com/common/oauth2/nativeclient";
                         var content = new FormUrlEncodedContent(new Dictionary<string, string>
                     {
                         ["grant_type"] = "refresh_token",
-                        ["client_id"] = "a6fbe489-64d4-4e28-822f-572a02cf32a7",
-                        ["redirect_uri"] = redirectUri,
+                        ["client_id"] = GraphConfig.ClientId,
+                        ["redirect_uri"] = GraphConfig.RedirectUri,
                         ["code"] = this.Code,
                         ["refresh_token"] = this.RefreshToken
                     });
@@ -589,13 +588,13 @@ namespace Mivolix.DocumentCapture.Action
         /// <summary>
         /// Create a graph client using the Access Token entered in properties (excluding the library of Microsoft's official graph)
         /// </summary>
-        public static GraphServiceClient createClient(String TokenType, String AccessToken)
+        public static GraphServiceClient createClient(String tokenType, String accessToken)
         {
             return new GraphServiceClient(
     GraphConfig.GraphUrl,
     new DelegateAuthenticationProvider(async (httpRequestMessage) =>
     {
-        httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(TokenType, AccessToken);
+        httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(tokenType, accessToken);
     })
     );
 
@@ -701,46 +700,40 @@ namespace Mivolix.DocumentCapture.Action
         /// <param name="reader">Reader</param>
         public void ReadXml(XmlReader reader)
         {
-            var readXmlInfo = new
-            {
-                reader = reader,
-                parent = this
-            };
-
             Version version = new Version("1.0.0.0");
 
-            Dictionary<string, XmlElementFoundEventHandler> action = new Dictionary<string, XmlElementFoundEventHandler>();
-            action.Add("Version",
+            Dictionary<string, XmlElementFoundEventHandler> handlers = new Dictionary<string, XmlElementFoundEventHandler>();
+            handlers.Add("Version",
                                     () => {
-                                        readXmlInfo.reader.ReadStartElement();
-                                        version = new Version(readXmlInfo.reader.ReadString());
-                                        readXmlInfo.reader.ReadEndElement();
+                                        reader.ReadStartElement();
+                                        version = new Version(reader.ReadString());
+                                        reader.ReadEndElement();
                                     }
                                 );
 
-            action.Add("Name",
+            handlers.Add("Name",
                                     () => {
-                                        readXmlInfo.parent.Name = readXmlInfo.reader.ReadElementContentAsString();
+                                        this.Name = reader.ReadElementContentAsString();
                                     }
                                 );
-            action.Add("Id", () => {
-                                        readXmlInfo.parent.Id = new Guid(readXmlInfo.reader.ReadElementContentAsString());
+            handlers.Add("Id", () => {
+                                        this.Id = new Guid(reader.ReadElementContentAsString());
                                     }
                                 );
 
-            action.Add("TargetFolder",
+            handlers.Add("TargetFolder",
                                     () => {
-                                        readXmlInfo.parent.TargetFolder = readXmlInfo.reader.ReadElementContentAsString();
+                                        this.TargetFolder = reader.ReadElementContentAsString();
                                     }
                                 );
-            action.Add("AccessToken",
+            handlers.Add("AccessToken",
                                     () => {
-                                            readXmlInfo.parent.AccessToken = readXmlInfo.reader.ReadElementContentAsString();
-                                            if (readXmlInfo.parent.AccessToken.Length > 0)
+                                            this.AccessToken = reader.ReadElementContentAsString();
+                                            if (this.AccessToken.Length > 0)
                                             {
                                                 try
                                                 {
-                                                    readXmlInfo.parent.AccessToken = KeyUtility.DecryptString(readXmlInfo.parent.AccessToken, "pw");
+                                                    this.AccessToken = KeyUtility.DecryptString(this.AccessToken, "pw");
                                                 }
                                                 catch(System.Security.Cryptography.CryptographicException)
                                                 {
@@ -749,14 +742,14 @@ namespace Mivolix.DocumentCapture.Action
                                             }
                                         }
                                     );
-            action.Add("TokenType",
+            handlers.Add("TokenType",
                                     () => {
-                                        readXmlInfo.parent.TokenType = readXmlInfo.reader.ReadElementContentAsString();
-                                        if (readXmlInfo.parent.TokenType.Length > 0)
+                                        this.TokenType = reader.ReadElementContentAsString();
+                                        if (this.TokenType.Length > 0)
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.TokenType = KeyUtility.DecryptString(readXmlInfo.parent.TokenType, "pw");
+                                                this.TokenType = KeyUtility.DecryptString(this.TokenType, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -765,14 +758,14 @@ namespace Mivolix.DocumentCapture.Action
                                         }
                                     }
                                 );
-            action.Add("RefreshToken",
+            handlers.Add("RefreshToken",
                                     () => {
-                                        readXmlInfo.parent.RefreshToken = readXmlInfo.reader.ReadElementContentAsString();
-                                        if (readXmlInfo.parent.RefreshToken.Length > 0)
+                                        this.RefreshToken = reader.ReadElementContentAsString();
+                                        if (this.RefreshToken.Length > 0)
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.RefreshToken = KeyUtility.DecryptString(readXmlInfo.parent.RefreshToken, "pw");
+                                                this.RefreshToken = KeyUtility.DecryptString(this.RefreshToken, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -781,14 +774,14 @@ namespace Mivolix.DocumentCapture.Action
                                         }
                                     }
                                 );
-            action.Add("Code",
+            handlers.Add("Code",
                                     () => {
-                                        readXmlInfo.parent.Code = readXmlInfo.reader.ReadElementContentAsString();
-                                        if (readXmlInfo.parent.Code.Length > 0)
+                                        this.Code = reader.ReadElementContentAsString();
+                                        if (this.Code.Length > 0)
                                         {
                                             try
                                             {
-                                                readXmlInfo.parent.Code = KeyUtility.DecryptString(readXmlInfo.parent.Code, "pw");
+                                                this.Code = KeyUtility.DecryptString(this.Code, "pw");
                                             }
                                             catch(System.Security.Cryptography.CryptographicException)
                                             {
@@ -798,7 +791,7 @@ namespace Mivolix.DocumentCapture.Action
                                     }
                                 );
 
-            SerializationUtility.ParseTree(readXmlInfo.reader, action, "OneDriveAction");
+            SerializationUtility.ParseTree(reader, handlers, "OneDriveAction");
 
             if (!string.IsNullOrEmpty(this.AccessToken) && !string.IsNullOrEmpty(this.TokenType))
             {
@@ -833,10 +826,10 @@ namespace Mivolix.DocumentCapture.Action
         /// <param name="fileName">file name</param>
         public void Save(string fileName)
         {
-            XmlSerializer writer = new XmlSerializer(typeof(OneDriveActionImpl));
-            using (StreamWriter w = new StreamWriter(fileName))
+            XmlSerializer serializer = new XmlSerializer(typeof(OneDriveActionImpl));
+            using (StreamWriter writer = new StreamWriter(fileName))
             {
-                writer.Serialize(w, this);
+                serializer.Serialize(writer, this);
             }
         }
 
