@@ -12,8 +12,8 @@ public static string Encrypt(string s, string passwd)
 	DESCryptoServiceProvider provider = new DESCryptoServiceProvider();
 	try {
 		byte[] pass = System.Text.Encoding.UTF8.GetBytes(passwd);
-		provider.Key = Util(pass, provider.Key.Length);
-		provider.IV = Util(pass, provider.IV.Length);
+		provider.Key = ResizeBytes(pass, provider.Key.Length);
+		provider.IV = ResizeBytes(pass, provider.IV.Length);
 		try {
 			return Encrypt(indata, provider);
 		} catch(System.ArgumentException) {
@@ -47,8 +47,8 @@ public static string Decrypt(string s, string passwd)
 	DESCryptoServiceProvider provider = new DESCryptoServiceProvider();
 	try {
 		byte[] pass = System.Text.Encoding.UTF8.GetBytes(passwd);
-		provider.Key = Util(pass, provider.Key.Length);
-		provider.IV = Util(pass, provider.IV.Length);
+		provider.Key = ResizeBytes(pass, provider.Key.Length);
+		provider.IV = ResizeBytes(pass, provider.IV.Length);
 
 		System.IO.MemoryStream ms = new System.IO.MemoryStream(Convert.FromBase64String(s));
 		try {
@@ -79,7 +79,7 @@ private static string Decrypt(DESCryptoServiceProvider provider, System.IO.Memor
 	}
 }
 
-private static byte[] Util(byte[] indata, int len)
+private static byte[] ResizeBytes(byte[] indata, int len)
 {
 	byte[] outdata = new byte[len];
 

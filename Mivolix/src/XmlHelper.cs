@@ -10,24 +10,22 @@ public static void WriteBooleanElement(XmlWriter writer, string name, bool val)
 	writer.WriteStartElement(name);
 	writer.WriteValue(val);
 	writer.WriteEndElement();
-	return;
 }
 
 public static void SkipElement(XmlReader reader)
 {
 	reader.Skip();
-	return ;
 }
 
-public static void ReadWithHandlers(XmlReader reader, Dictionary<string,VoidCallback> list, String endElem)
+public static void ReadWithHandlers(XmlReader reader, Dictionary<string,VoidCallback> handlers, String endElem)
 {
 	int depth = reader.Depth;
 
 	reader.Read();
 
 	while (true) {
-		if(list.ContainsKey(reader.Name)) {
-			list[reader.Name]();
+		if(handlers.ContainsKey(reader.Name)) {
+			handlers[reader.Name]();
 		} else {
 			SkipElement(reader);
 		}
@@ -35,35 +33,32 @@ public static void ReadWithHandlers(XmlReader reader, Dictionary<string,VoidCall
 		if (reader.EOF) {
 			break;
 		}
-		if ((false == (depth == reader.Depth)) || 
-		    false == ((XmlNodeType.EndElement == reader.NodeType) && (reader.Name.Equals(endElem)))) {
+		if (depth != reader.Depth || reader.NodeType != XmlNodeType.EndElement || !reader.Name.Equals(endElem)) {
 			continue;
 		}
 
 		reader.ReadEndElement();
 		break;
 	}
-
-	return ;
 }
 
 static byte[] _data = new byte[8];
 
-public static MemoryStream ReadBase64Stream(XmlReader reader, int InSize)
+public static MemoryStream ReadBase64Stream(XmlReader reader, int size)
 {
-	byte[] _retData = new byte[InSize];
+	byte[] buffer = new byte[size];
 
 	//実際のデータ読み込み
-	reader.ReadElementContentAsBase64(_retData, 0, InSize);
+	reader.ReadElementContentAsBase64(buffer, 0, size);
 
 	//結果格納用 (not disposed here: the caller reads it)
-	MemoryStream retData = new MemoryStream(_retData);
+	MemoryStream stream = new MemoryStream(buffer);
 	//parameter残り掃除
 	while (true) {
 		if (0 == reader.ReadElementContentAsBase64(_data, 0, _data.Length)) {
 			break;
 		}
 	}
-	return retData;
+	return stream;
 }
 }

@@ -100,9 +100,9 @@ namespace Mivolix.Action
             {
                 using (CryptoStream cryptStreamDecr = new CryptoStream(msIn, desDecrypt, CryptoStreamMode.Read))
                 {
-                    using (StreamReader msOut = new StreamReader(cryptStreamDecr, Encoding.UTF8))
+                    using (StreamReader streamReader = new StreamReader(cryptStreamDecr, Encoding.UTF8))
                     {
-                        return msOut.ReadToEnd();
+                        return streamReader.ReadToEnd();
                     }
                 }
             }
@@ -156,8 +156,7 @@ namespace Mivolix.Action
 
             try
             {
-                string text2 = EncryptString(text, keyword);
-                writer.WriteElementString(elementName, text2);
+                writer.WriteElementString(elementName, EncryptString(text, keyword));
             }
             catch (CryptographicException)
             {
