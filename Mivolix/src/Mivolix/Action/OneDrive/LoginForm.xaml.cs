@@ -60,7 +60,7 @@ namespace Mivolix.Action.OneDrive
         {
             // The redirect URI must match the one sent again in the token request, or the token
             // endpoint refuses the code.
-            return Uri.EscapeUriString(GraphConfig.LoginUrl + "/v2.0/authorize?client_id=" + apiKey + "&response_type=code&redirect_uri=" + _redirectUri + "");
+            return Uri.EscapeUriString(GraphConfig.LoginUrl + "/v2.0/authorize?client_id=" + apiKey + "&response_type=code&redirect_uri=" + _redirectUri);
         }
 
         private void Login_IE(string apiKey)
@@ -76,11 +76,11 @@ namespace Mivolix.Action.OneDrive
         {
             try
             {
-                var persedDic = UrlHelper.GetQueryOptions(e.Uri);
+                var query = UrlHelper.GetQueryOptions(e.Uri);
 
-                if (persedDic.ContainsKey("code"))           //認証成功
+                if (query.ContainsKey("code"))           //認証成功
                 {
-                    var code = persedDic["code"];
+                    var code = query["code"];
 
                     var dict = new Dictionary<string, string>
                             {
@@ -123,7 +123,7 @@ namespace Mivolix.Action.OneDrive
                         Close();
                     }
                 }
-                else if (persedDic.ContainsKey("error"))     //登入失敗或是取消
+                else if (query.ContainsKey("error"))     //登入失敗或是取消
                 {
                     DialogResult = false;
                     Close();

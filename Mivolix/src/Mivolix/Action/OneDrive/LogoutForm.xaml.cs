@@ -19,22 +19,22 @@ namespace Mivolix.Action.OneDrive
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Login_IE();
+            Logout_IE();
         }
 
         /// <summary>
-        ///     建立認證URL
+        ///     建立登出URL
         /// </summary>
-        public string BuildAuthUrl()
+        public string BuildLogoutUrl()
         {
             // Sends the browser to the sign-out endpoint and back to the same redirect address
             // used at sign-in.
             return Uri.EscapeUriString(GraphConfig.LoginUrl + "/logout?post_logout_redirect_uri=" + _redirectUri);
         }
 
-        private void Login_IE()
+        private void Logout_IE()
         {
-            WebBrowserControl.Navigate(BuildAuthUrl());
+            WebBrowserControl.Navigate(BuildLogoutUrl());
         }
 
         /// <summary>

@@ -14,27 +14,27 @@ namespace Mivolix.Action.OneDriveAction
 			this.Dispatcher.BeginInvoke(new System.Action<string>(WebLoad), "about:blank");
 		}
 
-		private void WebLoad(string arg)
+		private void WebLoad(string url)
 		{
-			Browser.Navigate(arg);
+			Browser.Navigate(url);
 		}
 
-		private void Browser_Navigated(object arg, System.Windows.Navigation.NavigationEventArgs by)
+		private void Browser_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
 		{
 			try
 			{
 				// Reaches a non-public member of the browser control through reflection, then sets
 				// Silent on the result to suppress script error pop-ups; any failure is swallowed
 				// so navigation continues.
-				object obj = Browser.GetType().InvokeMember(StringResolver.ResolveString(1734754816), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetProperty, null, Browser, null);
-				((dynamic)obj).Silent = true;
+				object activeX = Browser.GetType().InvokeMember(StringResolver.ResolveString(1734754816), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetProperty, null, Browser, null);
+				((dynamic)activeX).Silent = true;
 			}
 			catch
 			{
 			}
 		}
 
-		private void CloseButton_Click(object arg, RoutedEventArgs ap)
+		private void CloseButton_Click(object sender, RoutedEventArgs e)
 		{
 			// Setting DialogResult to false gives ShowDialog a negative result.
 			DialogResult = false;
