@@ -129,7 +129,7 @@ namespace OneDriveActionUI2
         {
             // Clearing the selection first pushes an empty TargetFolder through the binding, so
             // the setting becomes invalid until a new folder is picked.
-            Combobox1.SelectedIndex = -1;
+            folderComboBox.SelectedIndex = -1;
             action.ResetToken();
 
             //use dispatch to run on thread because logout dialog requires 

@@ -11,9 +11,8 @@ namespace OneDriveActionUI2
 
         public UserControl CreateControl()
         {
-            new OneDriveActionImpl();
             control = new OneDriveSettingControl();
-            control.SettingsValueChanged += this.odriveSetingChanged;
+            control.SettingsValueChanged += this.ControlSettingsValueChanged;
             return control;
         }
 
@@ -35,7 +34,7 @@ namespace OneDriveActionUI2
             }
         }
 
-        private void odriveSetingChanged(object sender, EventArgs e)
+        private void ControlSettingsValueChanged(object sender, EventArgs e)
         {
             if (SettingValueChanged != null)
                 SettingValueChanged.Invoke(this, e);
