@@ -291,11 +291,11 @@ namespace Mivolix.OneDriveAction2
                 var filename = await SearchRename(dirItemBuilder, Path.GetFileName(fileInfo.FileName));
                 // The local file must exist and be readable; FileNotFoundException and access
                 // errors reach DoAction's handlers.
-                using (FileStream cs = new FileStream(fileInfo.FileName, FileMode.Open, FileAccess.Read))
+                using (FileStream fileStream = new FileStream(fileInfo.FileName, FileMode.Open, FileAccess.Read))
                 {
                     // Awaited exceptions are not wrapped, so this AggregateException handler only
                     // covers wrapped failures.
-                    await dirItemBuilder.ItemWithPath(filename).Content.Request().PutAsync<Microsoft.OneDrive.Sdk.Item>(cs);
+                    await dirItemBuilder.ItemWithPath(filename).Content.Request().PutAsync<Microsoft.OneDrive.Sdk.Item>(fileStream);
                 }
             }
             catch (AggregateException aEx)
@@ -455,16 +455,16 @@ namespace Mivolix.OneDriveAction2
         /// </summary>
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            Dictionary<String, VoidCallback> mElementList = new Dictionary<String, VoidCallback>();
+            Dictionary<String, VoidCallback> handlers = new Dictionary<String, VoidCallback>();
             Version v = new Version(StringResolver.ResolveString(1734754799));
-            mElementList.Add(StringResolver.ResolveString(1734754805), (VoidCallback)(() => { reader.ReadElementContentAsString(); }));
-            mElementList.Add(StringResolver.ResolveString(1734754311), (VoidCallback)(() => { Name = reader.ReadElementContentAsString(); }));
-            mElementList.Add(StringResolver.ResolveString(1734754316), (VoidCallback)(() => { Id = new Guid(reader.ReadElementContentAsString()); }));
-            mElementList.Add(StringResolver.ResolveString(1734754323), (VoidCallback)(() => { TargetFolder = reader.ReadElementContentAsString(); }));
+            handlers.Add(StringResolver.ResolveString(1734754805), () => { reader.ReadElementContentAsString(); });
+            handlers.Add(StringResolver.ResolveString(1734754311), () => { Name = reader.ReadElementContentAsString(); });
+            handlers.Add(StringResolver.ResolveString(1734754316), () => { Id = new Guid(reader.ReadElementContentAsString()); });
+            handlers.Add(StringResolver.ResolveString(1734754323), () => { TargetFolder = reader.ReadElementContentAsString(); });
             // WriteXml stores the token through StringCipher, so a non-empty one is decrypted as it is read.
-            mElementList.Add(StringResolver.ResolveString(1734754336), (VoidCallback)(() => { AccessToken = reader.ReadElementContentAsString(); if (AccessToken.Length > 0) AccessToken = StringCipher.Decrypt(AccessToken, StringResolver.ResolveString(1734754648)); }));
-            mElementList.Add(StringResolver.ResolveString(1734754366), (VoidCallback)(() => { TokenType = reader.ReadElementContentAsString(); if (TokenType.Length > 0) TokenType = StringCipher.Decrypt(TokenType, StringResolver.ResolveString(1734754648)); }));
-            XmlHelper.ReadWithHandlers(reader, mElementList, StringResolver.ResolveString(1734754382));
+            handlers.Add(StringResolver.ResolveString(1734754336), () => { AccessToken = reader.ReadElementContentAsString(); if (AccessToken.Length > 0) AccessToken = StringCipher.Decrypt(AccessToken, StringResolver.ResolveString(1734754648)); });
+            handlers.Add(StringResolver.ResolveString(1734754366), () => { TokenType = reader.ReadElementContentAsString(); if (TokenType.Length > 0) TokenType = StringCipher.Decrypt(TokenType, StringResolver.ResolveString(1734754648)); });
+            XmlHelper.ReadWithHandlers(reader, handlers, StringResolver.ResolveString(1734754382));
 
             // A client is rebuilt only when both parts of the token are present, so IsLoggedIn
             // reflects the loaded state without a network check.
