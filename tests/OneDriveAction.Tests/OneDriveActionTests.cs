@@ -15,7 +15,7 @@ using Xunit;
 namespace OneDriveAction.Tests
 {
     /// <summary>
-    /// The action's jobs that run without WPF: settings file, folder list, token refresh and
+    /// The action's work that runs without WPF: settings file, folder list, token refresh and
     /// sign-out, against the stand-in service started in-process on a free loopback port.
     /// </summary>
     public class OneDriveActionTests : IDisposable

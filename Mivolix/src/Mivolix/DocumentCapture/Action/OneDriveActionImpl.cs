@@ -521,7 +521,6 @@ namespace Mivolix.DocumentCapture.Action
 
                         var uploadSession = await targetItem.ItemWithPath(fileName).CreateUploadSession().Request().PostAsync();
                         var maxSliceSize = 320 * 1024 * 5;
-                        tmpStatus = 0;
                         fileUploadTask = new LargeFileUploadTask<DriveItem>(uploadSession, fileStream, maxSliceSize);
 
                         // Create a progress indicator
